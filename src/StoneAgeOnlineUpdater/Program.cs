@@ -129,7 +129,7 @@ internal sealed class UpdaterForm : Form
             // Only 206 is accepted. A 200 would return the whole file and corrupt this part's
             // offset range.
             if (res.StatusCode != HttpStatusCode.PartialContent) throw new InvalidDataException("服务器不支持多线程 Range 下载。");
-            await using var s = await res.Content.ReadAsStreamAsync();
+            using var s = await res.Content.ReadAsStreamAsync();
             var buffer = new byte[1024 * 1024];
             var offset = start;
             while (await s.ReadAsync(buffer) is > 0 and var n)
