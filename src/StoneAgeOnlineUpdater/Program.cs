@@ -83,7 +83,10 @@ internal sealed class UpdaterForm : Form
             // Files are moved into place only after every file has been extracted and verified
             // into the staging folder.
             foreach (var item in manifest.Archive.Files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, item.Path))!);
                 File.Move(Path.Combine(stage, item.Path), Path.Combine(root, item.Path), true);
+            }
             // The version is recorded last, so any failure above leaves the old version recorded
             // and the next run retries.
             File.WriteAllText(versionFile, manifest.Version);
