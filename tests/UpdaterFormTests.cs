@@ -94,8 +94,11 @@ public sealed class UpdaterFormTests : IDisposable
         foreach (var (change, status) in cases)
         {
             var manifest = Publish("2.0", ("readme.txt", "new"), ("data\\map.bin", "map"));
-            change?.Invoke(manifest);
-            if (change is not null) Write(manifest);
+            if (change is not null)
+            {
+                change(manifest);
+                Write(manifest);
+            }
             Assert.Equal([status], Run());
             Assert.Equal("old", File.ReadAllText(Path.Combine(Game, "readme.txt")));
             Assert.False(Directory.Exists(Path.Combine(Game, "data")));
